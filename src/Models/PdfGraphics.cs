@@ -83,7 +83,9 @@ namespace Telnovik.Reporting
         }
 
         public PdfGraphics DrawImage(Image image, RectangleF r) {
-            var img = iTextSharp.text.Image.GetInstance(image, image.RawFormat);
+            var bytes = new System.IO.MemoryStream();
+            image.Save(bytes, image.RawFormat);
+            var img = iTextSharp.text.Image.GetInstance(bytes.ToArray());
             Add(p => {
                 p.AddImage(img, r.Width, 0, 0, r.Height, r.Left, r.Top, true);
             });

@@ -11,7 +11,6 @@ using System.Drawing.Printing;
 using System.Windows.Forms;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
-using Telnovik.Properties;
 using Telnovik.Utils;
 
 namespace Telnovik.Reporting
@@ -120,15 +119,15 @@ namespace Telnovik.Reporting
 				var pdfObj = reader.GetPdfObject(i);
 				if (pdfObj == null || !pdfObj.IsDictionary()) continue;
 				var pdfDict = (PdfDictionary)pdfObj;
-				if (pdfDict.GetAsDict(PdfName.FONTFILE2) != null) continue;
-				var fontName = pdfDict.GetAsName(PdfName.BASEFONT);
+				if (pdfDict.GetAsDict(PdfName.Fontfile2) != null) continue;
+				var fontName = pdfDict.GetAsName(PdfName.Basefont);
 				if (fontName == null) continue;
 				var bs = fontName.GetBytes();
 				if (bs.Length > 8 && bs[7] == '+')
 					continue;
-				var fontUnder = pdfDict.GetAsDict(PdfName.FONTDESCRIPTOR);
+				var fontUnder = pdfDict.GetAsDict(PdfName.Fontdescriptor);
 				if (fontUnder == null) continue;
-				fontUnder.Remove(PdfName.FONTFILE2);
+				fontUnder.Remove(PdfName.Fontfile2);
 			}
 
 			reader.RemoveUnusedObjects();
@@ -163,12 +162,12 @@ namespace Telnovik.Reporting
 
 				var stamper = new PdfStamper(reader, stream);
 				using (var defer2 = @with.exec(stamper.Close)) {
-				foreach (DictionaryEntry de in stamper.AcroFields.Fields) {
+				foreach (var de in stamper.AcroFields.Fields) {
 					var item = de.Value as AcroFields.Item;
 					System.Diagnostics.Debug.Assert(item.Size == 1);
 
 					var dict = item.GetWidget(0);
-					var r = dict.GetAsArray(PdfName.RECT);
+					var r = dict.GetAsArray(PdfName.Rect);
 
 					var propkeyword = de.Key.ToString();
 					var propname = propkeyword;
@@ -193,7 +192,7 @@ namespace Telnovik.Reporting
 							r.GetAsNumber(1).FloatValue,
 							r.GetAsNumber(2).FloatValue,
 							r.GetAsNumber(3).FloatValue),
-						DefaultAppearance = dict.GetAsString(PdfName.DA).ToUnicodeString()
+						DefaultAppearance = dict.GetAsString(PdfName.Da).ToUnicodeString()
 					});
 				}
 				}	// Dispose: stamper
@@ -218,7 +217,7 @@ namespace Telnovik.Reporting
 
 		protected virtual PdfModelProperty Eval(string expression)
 		{
-			var result = PdfModelProperty.CreateModelParameter<TModel>();
+			PdfModelProperty result = PdfModelProperty.CreateModelParameter<TModel>();
 			var path = new StringBuilder();
 			foreach (var propatom in expression.Split(new[] { '.', ']' }, System.StringSplitOptions.RemoveEmptyEntries))
 			{

@@ -1,10 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using Telnovik.Links;
-using Telnovik.Query;
-using Telnovik.Business;
-using Telnovik.Properties;
 using Telnovik.Utils;
 
 namespace Telnovik.Reporting

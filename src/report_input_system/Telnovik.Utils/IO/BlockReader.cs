@@ -86,7 +86,7 @@ namespace Telnovik.Utils.IO {
 					// 列の値
 					fields[i] = new string(Format.Encoding.GetChars(line, pos, fmt.Length));
 					// パディング除去
-					fields[i] = fmt.Alignment != PaddingAlignment.Left ? fields[i].TrimStart(fmt.PaddingChar) : fields[i].TrimEnd(fmt.PaddingChar);
+					fields[i] = fmt.Alignment != HorizontalAlignment.Left ? fields[i].TrimStart(fmt.PaddingChar) : fields[i].TrimEnd(fmt.PaddingChar);
 					pos += fmt.Length;
 				}
 				return fields;

@@ -110,11 +110,11 @@ namespace Telnovik.Utils.IO {
 					throw new FormatException("padding char not defined.");
 				int padCount = value.Length + (fmt.Length - length) / padLength;
 				return FormatData(
-					fmt.Alignment == PaddingAlignment.Left ? value.PadRight(padCount, fmt.PaddingChar) : value.PadLeft(padCount, fmt.PaddingChar),
+					fmt.Alignment == HorizontalAlignment.Left ? value.PadRight(padCount, fmt.PaddingChar) : value.PadLeft(padCount, fmt.PaddingChar),
 					fmt);
 			} else if (fmt.Length < length) {
 				return FormatData(
-					fmt.Alignment == PaddingAlignment.Left ? value.Substring(0, value.Length - 1) : value.Substring(1),
+					fmt.Alignment == HorizontalAlignment.Left ? value.Substring(0, value.Length - 1) : value.Substring(1),
 					fmt);
 			} else
 				return Format.Encoding.GetBytes(value);
