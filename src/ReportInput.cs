@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Windows.Forms;
+using Telnovik.Reporting;
 
 namespace ReportInputSystem
 {
@@ -16,6 +18,7 @@ namespace ReportInputSystem
 		internal TextBox txtHonbun;
 		internal VScrollBarCustom vScrollHonbun;
 		internal TextBox txtSankoBunken;
+		internal Button btnPdf;
 
 		public ReportInput()
 		{
@@ -34,6 +37,9 @@ namespace ReportInputSystem
 			vScrollHonbun.LargeChange = txtHonbun.ClientSize.Height / txtHonbun.Font.Height;
 			Controls.Add(vScrollHonbun);
 			txtSankoBunken = AddField("参考文献", txtHonbun.Bottom + 8, 4);
+			btnPdf = new Button { Text = "PDF出力", Left = 96, Top = txtSankoBunken.Bottom + 8, Width = 100 };
+			btnPdf.Click += (s, e) => MessageBox.Show(OutputPdf());
+			Controls.Add(btnPdf);
 
 			// 学籍番号と氏名は設定から表示する
 			txtGakusekiNo.Text = Settings.Instance.GakusekiNo;
@@ -57,6 +63,18 @@ namespace ReportInputSystem
 			Settings.Instance.GakusekiNo = txtGakusekiNo.Text;
 			Settings.Instance.GakuseiName = txtName.Text;
 			Settings.SaveToXmlFile();
+		}
+
+		// レポートをPDFに出力し、出力先のパスを返す
+		internal string OutputPdf()
+		{
+			SaveSettings();
+			var service = new DataService { rpi = this };
+			var define = new ReportOutputDefine();
+			var args = new EmptyReportArgs();
+			var path = Path.GetFullPath(define.GetFilename(service, args));
+			File.WriteAllBytes(path, define.GetResult(service, args));
+			return path;
 		}
 	}
 }
