@@ -1,5 +1,9 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Reflection;
+using iTextSharp.text.pdf;
+using Telnovik.Reporting;
 using System.Windows.Forms;
 using Xunit;
 
@@ -59,6 +63,33 @@ namespace ReportInputSystem.Tests
 				Assert.Equal(59, form.vScrollHonbun.Maximum);
 				var onScroll = typeof(VScrollBarCustom).GetMethod("OnScroll", BindingFlags.Instance | BindingFlags.NonPublic);
 				onScroll.Invoke(form.vScrollHonbun, new object[] { new ScrollEventArgs(ScrollEventType.ThumbTrack, 0, 10) });
+			}
+		}
+
+		[Fact]
+		public void ReportPdfRunsOverPagesWithBodyLinesInOrder()
+		{
+			using (var form = new ReportInput())
+			{
+				form.txtGakusekiNo.Text = "C777";
+				form.txtKamokuName.Text = "国語";
+				var lines = Enumerable.Range(1, 50).Select(i => "行" + i).ToList();
+				lines[2] = new string('あ', ReportOutputDefine.LineLength + 5);
+				form.txtHonbun.Lines = lines.ToArray();
+
+				var model = new ReportOutputDefine().GetModel(new DataService { rpi = form }, new EmptyReportArgs());
+				var texts = model.reportline.Select(l => l.text).ToList();
+				Assert.Equal(51, texts.Count);
+				Assert.Equal(new[] { "行1", "行2", new string('あ', ReportOutputDefine.LineLength), "あああああ", "行4" }, texts.Take(5));
+				Assert.Equal("行50", texts.Last());
+				Assert.Equal(lines.Sum(l => l.Length), model.soumoji);
+
+				var path = form.OutputPdf();
+				Assert.Equal("C777_国語.pdf", Path.GetFileName(path));
+				var reader = new PdfReader(File.ReadAllBytes(path));
+				Assert.Equal(2, reader.NumberOfPages);
+				reader.Close();
+				File.Delete(path);
 			}
 		}
 	}
