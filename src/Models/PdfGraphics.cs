@@ -87,7 +87,7 @@ namespace Telnovik.Reporting
             image.Save(bytes, image.RawFormat);
             var img = iTextSharp.text.Image.GetInstance(bytes.ToArray());
             Add(p => {
-                p.AddImage(img, r.Width, 0, 0, r.Height, r.Left, r.Top, true);
+                p.AddImage(img, r.Width, 0, 0, r.Height, r.Left, r.Top, false);
             });
             return this;
         }

@@ -474,8 +474,10 @@ namespace Telnovik.Reporting
 						pagers.Add(p.PropertyName, pager);
 					}
 
-					//--- ページ送り必要か？
-					pager.Take(p.Bounds.Width, p.Font, p.FontSize, p.PageSize, out requestNextPage);
+					//--- ページ送り必要か？（どれか一つでも残っていれば次のページ）
+					bool requestNext;
+					pager.Take(p.Bounds.Width, p.Font, p.FontSize, p.PageSize, out requestNext);
+					requestNextPage |= requestNext;
 				}
 			}
 			return templateNum;

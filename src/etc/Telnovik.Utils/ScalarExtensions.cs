@@ -83,7 +83,7 @@ namespace Telnovik.Utils {
 
         public static int GetFiscalYear(this DateTime datetime, DateTime firstDate) {
             var templateMonth = firstDate.Month * 32 + firstDate.Day;
-            var imputeMonth = datetime.Month * 32 + firstDate.Day;
+            var imputeMonth = datetime.Month * 32 + datetime.Day;
             return datetime.Year - (imputeMonth < templateMonth ? 1 : 0);
         }
 

@@ -159,17 +159,17 @@ namespace Telnovik.Utils.IO {
 			for (int i = 0; i < v.Length; i++) {
 				//区切り文字が出てくる場合は削除して終了
 				if (v[i] == Format.StringEncloser) {
-					cut = i;
+					cut = i + 1;
 					break;
 				} else if (v[i] != ' ' && (v[i] != '\t' || v[i] == Format.StringEncloser)) {
 					break;
 				}
 			}
 
-			for (int i = last; i > cut; i--) {
+			for (int i = last; i >= cut; i--) {
 				//区切り文字が出てくる場合は削除して終了
 				if (v[i] == Format.StringEncloser) {
-					last = i;
+					last = i - 1;
 					break;
 				} else if (v[i] != ' ' && (v[i] != '\t' || v[i] == Format.StringEncloser)) {
 					break;
