@@ -164,6 +164,24 @@ namespace Telnovik.Utils {
         }
 
         /// <summary>
+        /// enum型の値と、[Display] の表示名を Order 順にリストアップします。
+        /// </summary>
+        /// <remarks>[Display] の無いフィールドは名前そのもの、Order 未指定は DataAnnotations の既定と同じ 10000 です。</remarks>
+        public static IEnumerable<KeyValuePair<TEnum, String>> CreateEnumDisplayName<TEnum>(bool useShortName) where TEnum : struct {
+            Object names;
+            lock (displayNameCache) {
+                if (!displayNameCache.TryGetValue(typeof(TEnum), out names)) {
+                    displayNameCache.Add(typeof(TEnum), names = new[] { false, true }.Select(shortName => CreateEnumAndNames<TEnum>((value, field) => {
+                        var display = field.GetCustomAttribute<DisplayAttribute>();
+                        if (display == null) return Tuple.Create(field.Name, 10000);
+                        return Tuple.Create(shortName ? display.GetShortName() : display.GetName(), display.GetOrder() ?? 10000);
+                    }).ToList()).ToArray());
+                }
+            }
+            return ((List<KeyValuePair<TEnum, String>>[])names)[useShortName ? 1 : 0];
+        }
+
+        /// <summary>
         /// 指定された年月日の間を返します。
         /// </summary>
         public static IEnumerable<DateTime> DateRange(DateTime? from, DateTime? to) {
