@@ -18,7 +18,6 @@ namespace ReportInputSystem
 		internal TextBox txtHonbun;
 		internal VScrollBarCustom vScrollHonbun;
 		internal TextBox txtSankoBunken;
-		internal Button btnPdf;
 
 		public ReportInput()
 		{
@@ -37,7 +36,7 @@ namespace ReportInputSystem
 			vScrollHonbun.LargeChange = txtHonbun.ClientSize.Height / txtHonbun.Font.Height;
 			Controls.Add(vScrollHonbun);
 			txtSankoBunken = AddField("参考文献", txtHonbun.Bottom + 8, 4);
-			btnPdf = new Button { Text = "PDF出力", Left = 96, Top = txtSankoBunken.Bottom + 8, Width = 100 };
+			var btnPdf = new Button { Text = "PDF出力", Left = 96, Top = txtSankoBunken.Bottom + 8, Width = 100 };
 			btnPdf.Click += (s, e) => MessageBox.Show(OutputPdf());
 			Controls.Add(btnPdf);
 

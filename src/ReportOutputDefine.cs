@@ -52,12 +52,8 @@ namespace ReportInputSystem
 			// 本文は1行ずつ、テンプレートの1行に入らない部分は次の行に送る
 			foreach (var line in rpi.txtHonbun.Lines)
 			{
-				var rest = line;
-				do
-				{
-					model.reportline.Add(new ReportLine { text = rest.Substring(0, Math.Min(LineLength, rest.Length)) });
-					rest = rest.Substring(Math.Min(LineLength, rest.Length));
-				} while (rest.Length > 0);
+				for (int i = 0; i == 0 || i < line.Length; i += LineLength)
+					model.reportline.Add(new ReportLine { text = line.Substring(i, Math.Min(LineLength, line.Length - i)) });
 			}
 			return model;
 		}
