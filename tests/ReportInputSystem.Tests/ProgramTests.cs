@@ -19,13 +19,12 @@ namespace ReportInputSystem.Tests
 			Settings.Instance = new Settings { GakusekiNo = "A001", GakuseiName = "山田" };
 			Settings.SaveToXmlFile();
 			Settings.Instance = null;
-			ReportInput shown = null;
 			string number = null;
 			EventHandler idle = null;
 			idle = (s, e) =>
 			{
 				Application.Idle -= idle;
-				shown = (ReportInput)Application.OpenForms[0];
+				var shown = (ReportInput)Application.OpenForms[0];
 				number = shown.txtGakusekiNo.Text + "/" + shown.txtName.Text;
 				shown.Close();
 			};
