@@ -43,11 +43,14 @@ namespace Telnovik.Reporting {
         /// バイト単位データを取得します。
         /// </summary>
         public virtual byte[] GetBytes<TRow>(DataOutputResult<TRow> data) where TRow : class {
-            Setup<TRow>(data);
+            // フォーマッタは共有されるので、初期化から書き出しまでを一度に一つだけ行う
+            lock(this) {
+                Setup<TRow>(data);
 
-            using(var stream = new MemoryStream()) {
-                Write<TRow>(stream, data);
-                return stream.ToArray();
+                using(var stream = new MemoryStream()) {
+                    Write<TRow>(stream, data);
+                    return stream.ToArray();
+                }
             }
         }
     }

@@ -27,8 +27,10 @@ namespace Telnovik.Reporting {
                 GetNameProc = name
             };
 
+            var ids = new HashSet<int>();
             foreach(var i in query) {
-                result.Add(id(i), entity(i));
+                if (ids.Add(id(i)))     // 履歴が複数行でもエンティティは一度だけ
+                    result.Add(id(i), entity(i));
                 result.Add(regymd(i), id(i), code(i));
             }
 

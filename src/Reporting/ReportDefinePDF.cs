@@ -319,6 +319,7 @@ namespace Telnovik.Reporting
 			foreach (var pager in pagers.Values.OfType<ItemsPager>())
 			{
 				var r = bindings.Find(i => i.FormFieldName == pager.FieldName);
+				if (r == null) continue;	// このテンプレートには無い項目
 
 				// ページャーのオフセットを更新
 				foreach(var b in bindings)
@@ -603,6 +604,7 @@ namespace Telnovik.Reporting
 						} else {
 							Trace(">> result   : size0={0} size1={1} borderWidth={2} len={3}", size0, size1, borderWidth, len);
 							found = true;
+							len = Math.Max(len, 1);	// 1文字も入らない幅でも1文字は送る
 							column += len;
 							yield return fragment.Substring(0, len);
 							break;

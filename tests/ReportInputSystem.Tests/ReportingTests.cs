@@ -6,6 +6,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using iTextSharp.text.pdf;
 using Telnovik.Reporting;
 using Xunit;
@@ -34,10 +35,24 @@ namespace ReportInputSystem.Tests
 			var nl = Environment.NewLine;
 			Assert.Equal("Name,数量" + nl + "\"Doe, J\",003" + nl + "Smith,012" + nl, text);
 			Assert.Throws<NotSupportedException>(() => new RowsReport("rows.txt").GetResult(new DataService(), new EmptyReportArgs()));
+
+			// 共有の CSV フォーマッタで同時に出力しても、列は混ざらない
+			var one = DataOutputResult.Create(new[] { new { A = 1 } }).DefineColumn("A");
+			var two = DataOutputResult.Create(new[] { new { B = 2, C = 3 } }).DefineColumn("B").DefineColumn("C");
+			Parallel.For(0, 2000, i =>
+			{
+				var csv = i % 2 == 0 ? one.GetBytes(DataOutputFormatter.Formatters[".csv"]) : two.GetBytes(DataOutputFormatter.Formatters[".csv"]);
+				Assert.Equal(i % 2 == 0 ? "A" + nl + "1" + nl : "B,C" + nl + "2,3" + nl, Encoding.UTF8.GetString(csv).TrimStart('\uFEFF'));
+			});
 		}
 
 		// テスト用のテンプレート: 名前ごとのテキストフィールドを上から 20pt おきに並べる
 		static byte[] Template(params string[] names)
+		{
+			return Template(350, names);
+		}
+
+		static byte[] Template(float width, params string[] names)
 		{
 			var document = new iTextSharp.text.Document(iTextSharp.text.PageSize.A4);
 			using (var output = new MemoryStream())
@@ -47,7 +62,7 @@ namespace ReportInputSystem.Tests
 				writer.PageEmpty = false;
 				for (int i = 0; i < names.Length; i++)
 				{
-					var field = new TextField(writer, new iTextSharp.text.Rectangle(50, 780 - i * 20, 400, 796 - i * 20), names[i]).GetTextField();
+					var field = new TextField(writer, new iTextSharp.text.Rectangle(50, 780 - i * 20, 50 + width, 796 - i * 20), names[i]).GetTextField();
 					field.Put(PdfName.Da, new PdfString("/MSGothic 10 Tf 0 g"));
 					writer.AddAnnotation(field);
 				}
@@ -73,10 +88,11 @@ namespace ReportInputSystem.Tests
 
 		class FormReport<TModel> : ReportDefinePDF<TModel, EmptyReportArgs> where TModel : IPdfReportingContext
 		{
-			readonly byte[] template;
+			readonly byte[][] templates;
 			readonly TModel model;
-			public FormReport(byte[] template, TModel model) : base("form") { this.template = template; this.model = model; }
-			protected override byte[] GetTemplate(int templateNumber) { return template; }
+			// 2ページ目以降は next のテンプレートを順に使う
+			public FormReport(byte[] template, TModel model, params byte[][] next) : base("form") { templates = new[] { template }.Concat(next).ToArray(); this.model = model; }
+			protected override byte[] GetTemplate(int templateNumber) { return templates[Math.Min(templateNumber, templates.Length) - 1]; }
 			public override TModel GetModel(DataService service, EmptyReportArgs args) { return model; }
 			public override string GetFilename(DataService service, EmptyReportArgs args) { return "form.pdf"; }
 		}
@@ -125,12 +141,24 @@ namespace ReportInputSystem.Tests
 		}
 
 		[Fact]
-		public void PdfPagesWhileAnyPagedFieldHasMore()
+		public async Task PdfPagesWhileAnyPagedFieldHasMore()
 		{
 			var pages = Generate(Model(7, "n1\r\nn2\r\nn3"), "Items/3", "Items[0].Name", "Items[1].Name", "Items[2].Name", "Notes@2");
 			Assert.Equal(3, pages.Length);
 			Assert.Contains("item7", pages[2]);
 			Assert.Contains("n3", pages[1]);
+
+			// 2ページ目のテンプレートには明細の欄が無い
+			var form = new FormReport<FormModel>(Template("Items/3", "Items[0].Name", "Items[1].Name", "Items[2].Name", "Notes@2"), Model(3, "n1\r\nn2\r\nn3"), Template("Owner.Name", "Notes@2"));
+			pages = PdfPages(form.GetResult(new DataService(), new EmptyReportArgs()));
+			Assert.Equal(2, pages.Length);
+			Assert.Contains("item3", pages[0]);
+			Assert.Equal(new[] { "山田", "n3" }, pages[1].Split(new[] { '\n', ' ' }, StringSplitOptions.RemoveEmptyEntries));
+
+			// 1文字も入らない幅の欄でも、1行に1文字ずつ送る
+			var narrow = Task.Run(() => PdfPages(new FormReport<FormModel>(Template(6, "Notes@2"), Model(0, "abc")).GetResult(new DataService(), new EmptyReportArgs())));
+			Assert.Same(narrow, await Task.WhenAny(narrow, Task.Delay(TimeSpan.FromSeconds(60))));
+			Assert.Equal(2, (await narrow).Length);
 		}
 
 		[Fact]
@@ -231,9 +259,11 @@ namespace ReportInputSystem.Tests
 			Assert.Equal("E!", dict.GetCode(april, 2));
 			Assert.Equal("", dict.GetCode(april, null));
 
-			var history = MasterItemDictionary.Create(new[] { Tuple.Create(3, "名古屋", april, "N03") }, t => t.Item2, t => t.Item1, t => t.Item3, t => t.Item4, name => name);
+			var october = new DateTime(2020, 10, 1);
+			var history = MasterItemDictionary.Create(new[] { Tuple.Create(3, "名古屋", april, "N03"), Tuple.Create(3, "名古屋", october, "N13") }, t => t.Item2, t => t.Item1, t => t.Item3, t => t.Item4, name => name);
 			Assert.Equal("名古屋", history.GetName(3));
 			Assert.True(history.ContainsRireki(april, 3));
+			Assert.Equal("N13", history.GetCode(october, 3));
 		}
 
 		[Fact]
