@@ -42,6 +42,7 @@ namespace Telnovik.Utils.IO {
                 WriteTrailingText();
                 IsOpened = false;
             }
+            setting.PropertyChanged -= PropertyChanged;
 
             if(BaseStream != null) {
                 BaseStream.Close();
@@ -69,6 +70,7 @@ namespace Telnovik.Utils.IO {
             get { return setting; }
             set {
                 CheckSettingChange();
+                if(setting != null) setting.PropertyChanged -= PropertyChanged;
                 setting = value;
                 setting.PropertyChanged += PropertyChanged;
             }

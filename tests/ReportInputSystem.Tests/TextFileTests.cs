@@ -61,6 +61,10 @@ namespace ReportInputSystem.Tests
 			var rows = Read(new CsvFormat { LineSeparator = "\r\n" }, Encoding.UTF8.GetBytes(text));
 			Assert.Equal(new[] { "Doe, J", "3", "say \"hi\"" }, rows[0]);
 			Assert.Equal(new[] { "", "", "plain" }, rows[1]);
+
+			// 途中の空行で読込みを終えない
+			rows = Read(new CsvFormat { LineSeparator = "\r\n" }, Encoding.UTF8.GetBytes("A,B\r\n1,2\r\n\r\n3,4\r\n"));
+			Assert.Equal(new[] { new[] { "1", "2" }, new[] { "3", "4" } }, rows);
 		}
 
 		[Fact]

@@ -133,6 +133,7 @@ namespace Telnovik.Utils.IO {
 						}
 						if (sepOk) {
 							buffer.Remove(buffer.Length - sep.Length, sep.Length);
+							if (r.Count == 0 && buffer.Length == 0) continue;//空行は読み飛ばす
 							break;
 						}
 					}

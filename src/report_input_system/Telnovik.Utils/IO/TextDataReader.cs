@@ -43,6 +43,7 @@ namespace Telnovik.Utils.IO {
 		/// </summary>
 		public virtual void Close() {
 			IsOpened = false;
+			setting.PropertyChanged -= PropertyChanged;
 			if (BaseStream != null) {
 				BaseStream.Close();
 				BaseStream = null;
@@ -64,6 +65,7 @@ namespace Telnovik.Utils.IO {
 			get { return setting; }
 			set {
 				CheckSettingChange();
+				if (setting != null) setting.PropertyChanged -= PropertyChanged;
 				setting = value;
 				setting.PropertyChanged += new PropertyChangedEventHandler(PropertyChanged);
 			}
