@@ -23,8 +23,8 @@ namespace Telnovik.Utils.Expressions {
         public void Add<T>(T replaceFrom, Expression replaceTo) where T : Expression {
             Dictionary<Expression, Expression> dict;
             
-            if(!pairs.TryGetValue(typeof(T), out dict))
-                pairs[typeof(T)] = dict = new Dictionary<Expression, Expression>();
+            if(!pairs.TryGetValue(replaceFrom.GetType(), out dict))
+                pairs[replaceFrom.GetType()] = dict = new Dictionary<Expression, Expression>();
                     
             dict.Add(replaceFrom, replaceTo);
         }
@@ -32,7 +32,7 @@ namespace Telnovik.Utils.Expressions {
         private Expression Exchange<T>(T expr) where T : Expression {
             Dictionary<Expression, Expression> exprs;
 
-            if(pairs.TryGetValue(typeof(T), out exprs)) {
+            if(pairs.TryGetValue(expr.GetType(), out exprs)) {
                 Expression expr2;
                 if (exprs.TryGetValue(expr, out expr2))
                     return expr2;

@@ -7,6 +7,7 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Text;
 using Telnovik.Utils;
+using Telnovik.Utils.Expressions;
 using Xunit;
 
 namespace ReportInputSystem.Tests
@@ -127,6 +128,8 @@ namespace ReportInputSystem.Tests
 			var method = typeof(KfUtil).GetGenericMethod("CreateEnumDisplayName", BindingFlags.Static | BindingFlags.Public, new[] { typeof(bool) });
 			Assert.True(method.IsGenericMethodDefinition);
 			Assert.Null(typeof(KfUtil).GetGenericMethod("CreateEnumDisplayName", BindingFlags.Static | BindingFlags.Public, new[] { typeof(int) }));
+			var closed = typeof(KfUtil).GetGenericMethod("CreateEnumDisplayName", BindingFlags.Static | BindingFlags.Public, new[] { typeof(bool) }, typeof(Season));
+			Assert.Equal(new[] { "春", "夏", "Winter" }, ((IEnumerable<KeyValuePair<Season, string>>)closed.Invoke(null, new object[] { true })).Select(p => p.Value));
 
 			var coll = new NameValueCollection { { "name", "  taro " }, { "blank", "   " }, { "n", "12" }, { "bad", "x" }, { "flag", "true" } };
 			Assert.Equal("taro", coll.GetValue("name", "def"));
@@ -149,6 +152,11 @@ namespace ReportInputSystem.Tests
 			Expression<Func<int, bool>> big = b => b > 8;
 			var either = small.Or(big).Compile();
 			Assert.Equal(new[] { 1, 2, 9 }, new[] { 1, 2, 5, 9 }.Where(either));
+
+			// 置換元を基底の型で登録しても置き換える
+			var x = Expression.Parameter(typeof(int), "x");
+			var visitor = new ExpressionReplaceVisitor { { (Expression)x, Expression.Constant(5) } };
+			Assert.Equal(6, Expression.Lambda<Func<int>>(visitor.Visit(Expression.Add(x, Expression.Constant(1)))).Compile()());
 		}
 	}
 }

@@ -36,7 +36,7 @@ namespace Telnovik.Utils {
                     buffer = new List<T>();
                 }
             }
-            yield return buffer;
+            if (buffer.Count > 0) yield return buffer;
         }
 
         public static IEnumerable<KeyValuePair<TKey, TValue>> ZipSelect<T, TKey, TValue>(
@@ -64,7 +64,7 @@ namespace Telnovik.Utils {
                 chars[i * step + 1] = "0123456789ABCDEF"[(source[i] & 0x0F)];
                 if (separator.HasValue) chars[i * step + 2] = separator.Value;
             }
-            return new string(chars, 0, chars.Length + 2 - step);
+            return new string(chars, 0, Math.Max(chars.Length + 2 - step, 0));
         }
 
         public static void AddRange<T>(this ICollection<T> source, params T[] values) {

@@ -53,6 +53,7 @@ namespace Telnovik.Utils {
 
         public TValue this[TKey key] {
             get {
+                if (!backend.Contains(key)) throw new KeyNotFoundException();
                 return (TValue)backend[key];
             }
             set {
@@ -73,7 +74,7 @@ namespace Telnovik.Utils {
         }
 
         public bool Contains(KeyValuePair<TKey, TValue> item) {
-            return backend.Contains(item.Key);
+            return backend.Contains(item.Key) && EqualityComparer<TValue>.Default.Equals((TValue)backend[item.Key], item.Value);
         }
 
         public void CopyTo(KeyValuePair<TKey, TValue>[] array, int arrayIndex) {
@@ -89,7 +90,7 @@ namespace Telnovik.Utils {
         }
 
         public bool Remove(KeyValuePair<TKey, TValue> item) {
-            if (!backend.Contains(item.Key)) return false;
+            if (!Contains(item)) return false;
             backend.Remove(item.Key);
             return true;
         }

@@ -71,8 +71,8 @@ namespace Telnovik.Utils {
         /// 暗号化関係の拡張メソッド
         /// </summary>
         public static string CalcMD5(this byte[] template) {
-            var md5 = System.Security.Cryptography.MD5.Create();
-            return md5.ComputeHash(template).ToHex();
+            using (var md5 = System.Security.Cryptography.MD5.Create())
+                return md5.ComputeHash(template).ToHex();
         }
 
         #region GetFiscalYear
@@ -125,8 +125,8 @@ namespace Telnovik.Utils {
                 if (!method.IsGenericMethod) continue;
                 if (method.Name != methodName) continue;
                 if (!methodArgumentTypes.SequenceEqual(method.GetParameters().Select(p => p.ParameterType))) continue;
-                if (genericArgumentTypes != null && genericArgumentTypes.Length > 0 && !genericArgumentTypes.SequenceEqual(method.GetGenericArguments())) continue;
-                return method;
+                if (genericArgumentTypes != null && genericArgumentTypes.Length > 0 && genericArgumentTypes.Length != method.GetGenericArguments().Length) continue;
+                return genericArgumentTypes != null && genericArgumentTypes.Length > 0 ? method.MakeGenericMethod(genericArgumentTypes) : method;
             }
 
             return null;
