@@ -31,7 +31,9 @@ namespace ReportInputSystem
 
 		public override string GetFilename(DataService service, EmptyReportArgs args)
 		{
-			return Settings.Instance.GakusekiNo + "_" + service.rpi.txtKamokuName.Text + ".pdf";
+			var filename = Settings.Instance.GakusekiNo + "_" + service.rpi.txtKamokuName.Text + ".pdf";
+			// ファイル名に使えない文字（フォルダの区切りなど）は "_" にして、今のフォルダに書く
+			return string.Join("_", filename.Split(Path.GetInvalidFileNameChars()));
 		}
 
 		// 画面と設定から帳票のモデルを作る

@@ -112,17 +112,19 @@ public class Settings
 		string settingPath = GetSettingPath();
 		if(!File.Exists(settingPath)) return;
 		
-		StreamReader stream = new StreamReader( settingPath , new UTF8Encoding(false));
-		XmlSerializer serializer =
-			new XmlSerializer( typeof(Settings) );
+		using (StreamReader stream = new StreamReader( settingPath , new UTF8Encoding(false)))
+		{
+			XmlSerializer serializer =
+				new XmlSerializer( typeof(Settings) );
 		
-		XmlReader reader = XmlReader.Create( stream ,
-			new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null } );
-		Object obj = serializer.Deserialize( reader );
+			XmlReader reader = XmlReader.Create( stream ,
+				new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null } );
+			Object obj = serializer.Deserialize( reader );
 		
-		stream.Close();
+			stream.Close();
 		
-		Settings.Instance = ( Settings ) obj;
+			Settings.Instance = ( Settings ) obj;
+		}
 	}
 	
 	public static void SaveToXmlFile()
@@ -357,7 +359,7 @@ namespace ReportInputSystem
 
 				if( e.OldValue < this.LargeChange )
 				{
-					nScrollAmount = this.LargeChange - e.OldValue;
+					nScrollAmount = e.OldValue;
 				}
 				else
 				{

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using iTextSharp.text.pdf;
 using Telnovik.Reporting;
 using System.Windows.Forms;
@@ -62,7 +63,29 @@ namespace ReportInputSystem.Tests
 				Assert.Equal(59, form.vScrollHonbun.Maximum);
 				var onScroll = typeof(VScrollBarCustom).GetMethod("OnScroll", BindingFlags.Instance | BindingFlags.NonPublic);
 				onScroll.Invoke(form.vScrollHonbun, new object[] { new ScrollEventArgs(ScrollEventType.ThumbTrack, 0, 10) });
+
+				// 先頭まで1ページ無いときのページアップは、先頭までの3行だけ戻す
+				var sent = NativeStderr(() => onScroll.Invoke(form.vScrollHonbun, new object[] { new ScrollEventArgs(ScrollEventType.LargeDecrement, 3, 0) }));
+				Assert.Contains("0xb6, (nil), 0xfffffffd)", sent);
 			}
+		}
+
+		[DllImport("libc")] static extern int dup(int fd);
+		[DllImport("libc")] static extern int dup2(int fd, int fd2);
+
+		// Mono の user32 の代用品が標準エラーに書く SendMessage の呼出しを読む
+		static string NativeStderr(Action action)
+		{
+			var path = Path.GetTempFileName();
+			using (var file = new FileStream(path, FileMode.Open, FileAccess.Write))
+			{
+				var saved = dup(2);
+				dup2((int)file.SafeFileHandle.DangerousGetHandle(), 2);
+				try { action(); } finally { dup2(saved, 2); }
+			}
+			var text = File.ReadAllText(path);
+			File.Delete(path);
+			return text;
 		}
 
 		[Fact]
