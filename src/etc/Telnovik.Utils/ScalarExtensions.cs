@@ -125,8 +125,8 @@ namespace Telnovik.Utils {
                 if (!method.IsGenericMethod) continue;
                 if (method.Name != methodName) continue;
                 if (!methodArgumentTypes.SequenceEqual(method.GetParameters().Select(p => p.ParameterType))) continue;
-                if (genericArgumentTypes != null && genericArgumentTypes.Length > 0 && genericArgumentTypes.Length != method.GetGenericArguments().Length) continue;
-                return genericArgumentTypes != null && genericArgumentTypes.Length > 0 ? method.MakeGenericMethod(genericArgumentTypes) : method;
+                if (!genericArgumentTypes.IsNullOrEmpty() && genericArgumentTypes.Length != method.GetGenericArguments().Length) continue;
+                return genericArgumentTypes.IsNullOrEmpty() ? method : method.MakeGenericMethod(genericArgumentTypes);
             }
 
             return null;
