@@ -17,7 +17,7 @@ namespace Telnovik.Reporting {
             if (rireki.TryGetValue(Tuple.Create(regymd, id.Value), out value))
                 return value;
             else
-                return "E!";
+                return MasterItemDictionary.ERROR_VALUE;
         }
 
         public string GetName(int? id) {
@@ -30,7 +30,7 @@ namespace Telnovik.Reporting {
             if (items.TryGetValue(id.Value, out value))
                 return selector(value);
             else
-                return "E!";
+                return MasterItemDictionary.ERROR_VALUE;
         }
 
         /// <summary>
