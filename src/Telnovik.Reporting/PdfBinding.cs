@@ -68,8 +68,7 @@ namespace Telnovik.Reporting
         public string DefaultAppearance { get; set; }
 
         static BaseFont CreateFont(string fontfile) {
-            var font = BaseFont.CreateFont(fontfile, BaseFont.IDENTITY_H, false);
-            return font;
+            return BaseFont.CreateFont(fontfile, BaseFont.IDENTITY_H, false);
         }
 
         string INamedItem.Name {

@@ -98,8 +98,7 @@ namespace Telnovik.Reporting
             while (p.Parent != null)
                 p = p.Parent;
             var param = (p.Expression as ParameterExpression) ?? Expression.Parameter(typeof(TModel));
-            var f = Expression.Lambda<Func<TModel, TProperty>>(expr, param).Compile();
-            return f;
+            return Expression.Lambda<Func<TModel, TProperty>>(expr, param).Compile();
         }
         
         public override object GetValue(object model) {

@@ -62,8 +62,7 @@ namespace Telnovik.Utils {
         }
 
         public static int GetSchoolAge(DateTime birthday, int year) {
-            var tmpAge = GetAge(birthday, new DateTime(year, 3, 31), AgeKind.FullAge);
-            return tmpAge - 5;
+            return GetAge(birthday, new DateTime(year, 3, 31), AgeKind.FullAge) - 5;
         }
 
         public static T Max<T>(params T[] value) {

@@ -32,7 +32,7 @@ namespace Telnovik.Utils {
         }
 
         public U GetAs<U>(String key) where U : T {
-            return (U)(T)this[key];
+            return (U)this[key];
         }
 
         public Boolean TryGetValue(String key, out T value) {

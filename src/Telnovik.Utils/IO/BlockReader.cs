@@ -46,7 +46,7 @@ namespace Telnovik.Utils.IO {
 				for (int i = 0; i < Format.Columns.Count; i++) {
 					// 読み込んだ列データをヘッダとして保持
 					var header = new BlockColumnFormat(row[i], 0);
-					Headers.Add(header as TextHeaderColumn);
+					Headers.Add(header);
 				}
 			} else {
 				Headers = null;

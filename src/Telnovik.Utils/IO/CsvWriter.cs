@@ -112,10 +112,9 @@ namespace Telnovik.Utils.IO {
 					break;
 			}
 
-			var str = value;
 			var es = Format.StringEncloser.ToString();
 			var esc = es + es;
-			return es + str.Replace(es, esc) + es;
+			return es + value.Replace(es, esc) + es;
 		}
 
 		private char[] exceptChars;
