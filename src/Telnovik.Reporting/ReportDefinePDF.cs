@@ -59,7 +59,7 @@ namespace Telnovik.Reporting
 			Dictionary<string, IPdfPager> pagers;
 			int totalPages = CreatePagers(model, out pagers);
 
-			//--- Pageerの初期化
+			//--- Pagerの初期化
 			foreach (var pager in pagers)
 			{
 				if (pager.Value != null)
@@ -79,16 +79,16 @@ namespace Telnovik.Reporting
 				for (int i = 1; i <= totalPages; i++) {
 
 					// フォーム埋め込み
-					var renderred = RenderPage(model, i, pagers);
+					var rendered = RenderPage(model, i, pagers);
 
 					// フォントの埋め込み解除
-					var byFrag = UnembedFont(new PdfReader(renderred));
+					var pageReader = UnembedFont(new PdfReader(rendered));
 
 					// PDFを結合する
-					using (var defer2 = @with.exec(byFrag.Close)) {
-						var npages = byFrag.NumberOfPages;
+					using (var defer2 = @with.exec(pageReader.Close)) {
+						var npages = pageReader.NumberOfPages;
 						for (int j = 0; j < npages; )
-							copy.AddPage(copy.GetImportedPage(byFrag, ++j));
+							copy.AddPage(copy.GetImportedPage(pageReader, ++j));
 						model.PageNumber += npages;
 					}
 				}
@@ -125,9 +125,9 @@ namespace Telnovik.Reporting
 				var bs = fontName.GetBytes();
 				if (bs.Length > 8 && bs[7] == '+')
 					continue;
-				var fontUnder = pdfDict.GetAsDict(PdfName.Fontdescriptor);
-				if (fontUnder == null) continue;
-				fontUnder.Remove(PdfName.Fontfile2);
+				var fontDescriptor = pdfDict.GetAsDict(PdfName.Fontdescriptor);
+				if (fontDescriptor == null) continue;
+				fontDescriptor.Remove(PdfName.Fontfile2);
 			}
 
 			reader.RemoveUnusedObjects();
@@ -370,14 +370,14 @@ namespace Telnovik.Reporting
 					if (typeof(PdfDrawing) == p.ModelProperty.ValueType)
 					{
 						value = "";
-						var fridx = stamper.AcroFields.GetFieldItem(p.FormFieldName).GetPage(0);
-						gpages.GetOrCreate(fridx).Draw((PdfDrawing)p.ModelProperty.GetValue(model), p.Bounds);
+						var fieldPage = stamper.AcroFields.GetFieldItem(p.FormFieldName).GetPage(0);
+						gpages.GetOrCreate(fieldPage).Draw((PdfDrawing)p.ModelProperty.GetValue(model), p.Bounds);
 					}
 					else if (typeof(System.Drawing.Image) == p.ModelProperty.ValueType)
 					{
 						value = "";
-						var fridx = stamper.AcroFields.GetFieldItem(p.FormFieldName).GetPage(0);
-						gpages.GetOrCreate(fridx).DrawImage((System.Drawing.Image)p.ModelProperty.GetValue(model), p.Bounds);
+						var fieldPage = stamper.AcroFields.GetFieldItem(p.FormFieldName).GetPage(0);
+						gpages.GetOrCreate(fieldPage).DrawImage((System.Drawing.Image)p.ModelProperty.GetValue(model), p.Bounds);
 					}
 					else
 					{

@@ -19,18 +19,18 @@ namespace Telnovik.Reporting
 		//--------------------------------------------------------------
 		protected virtual DataOutputFormatter GetFormatter(string filename, DataService service, TArgs args)
 		{
-			DataOutputFormatter aformat;
+			DataOutputFormatter formatter;
 			var extname = Path.GetExtension(filename);
-			if (!DataOutputFormatter.Formatters.TryGetValue(extname, out aformat))
+			if (!DataOutputFormatter.Formatters.TryGetValue(extname, out formatter))
 				throw new NotSupportedException("サポートしていない拡張子: " + extname);
-			return aformat;
+			return formatter;
 		}
 		public override sealed byte[] GetResult(DataService service, TArgs args)
 		{
 			var filename = GetFilename(service, args);
-			var aformat = GetFormatter(filename, service, args);
+			var formatter = GetFormatter(filename, service, args);
 
-			return CreateFormat(service, args).GetBytes(aformat);
+			return CreateFormat(service, args).GetBytes(formatter);
 		}
 	}
 }
