@@ -1,25 +1,11 @@
 using System;
-using System.ComponentModel;
-using System.ComponentModel.DataAnnotations;
 using System.IO;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Serialization;
 using Telnovik.Reporting;
-using Telnovik.Utils;
-using Telnovik.Utils.IO;
 using System.Collections.Generic;
-using System.Drawing.Imaging;
-using System.Drawing.Printing;
-
-using System.IO.Compression;
-using System.Net.Cache;
-using System.Reflection;
-using System.Resources;
-
-using iTextSharp.text;
-using iTextSharp.text.pdf;
 using System.Runtime.InteropServices;
 
 namespace Telnovik.Utils
@@ -153,7 +139,6 @@ public class Settings
 }
 namespace Telnovik.Reporting{
 	using System;
-	using System.Collections.Generic;
 	
 	/// <summary>
 	/// Pdf図形.

@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using System.Windows.Forms;
 
 namespace Telnovik.Utils.IO {
     public class BlockFormat : TextDataSettings {
