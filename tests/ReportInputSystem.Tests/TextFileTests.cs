@@ -33,8 +33,8 @@ namespace ReportInputSystem.Tests
 
 		static string[][] Read(TextDataSettings format, byte[] bytes)
 		{
-			using (var reader = (IDisposable)format.CreateReader(new MemoryStream(bytes)))
-				return ((TextDataReader)reader).GetLines().Select(row => ((System.Collections.Generic.IEnumerable<TextDataColumn>)row).Select(col => col.Value).ToArray()).ToArray();
+			using (var reader = format.CreateReader(new MemoryStream(bytes)))
+				return reader.GetLines().Select(row => ((System.Collections.Generic.IEnumerable<TextDataColumn>)row).Select(col => col.Value).ToArray()).ToArray();
 		}
 
 		[Fact]
